@@ -409,7 +409,7 @@ namespace QASharp {
 	this.cmbDatabase.DataSource = dt;
 	this.cmbDatabase.DisplayMember = dt.Columns[0].ToString();
 	this.cmbDatabase.ValueMember = dt.Columns[1].ToString();
-	Common.Common.SetDefaultDatabase(cmbDatabase);
+	Common.SetDefaultDatabase(cmbDatabase);
       }
       catch(Exception ex1) {
 	MessageBox.Show(ex1.Message);
