@@ -15,12 +15,7 @@ namespace DataLayer
 
 		public SqlDBHandler(string server, string database, string uid, string pwd)
 		{
-			SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
-			builder.DataSource = server;
-			builder.InitialCatalog = database;
-			builder.UserID = uid;
-			builder.Password = pwd;
-			connectionString = builder.ConnectionString;
+			connectionString = "Data Source=" + server + ";Initial Catalog=" + database + ";User ID=" + uid + ";Password=" + pwd;
 		}
 
 		public SqlDBHandler(string connectionString)

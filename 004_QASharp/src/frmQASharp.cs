@@ -406,9 +406,9 @@ namespace QASharp {
     private void frmQASharp_Load(object sender, System.EventArgs e) {
       DataTable dt=db.GetDatabases();
       try {
-	this.cmbDatabase.DataSource = dt;
 	this.cmbDatabase.DisplayMember = dt.Columns[0].ToString();
 	this.cmbDatabase.ValueMember = dt.Columns[1].ToString();
+	this.cmbDatabase.DataSource = dt;
 	Common.SetDefaultDatabase(cmbDatabase);
       }
       catch(Exception ex1) {
@@ -672,6 +672,9 @@ namespace QASharp {
 	objPPdialog.Document = pdQuery;
 	objPPdialog.FormBorderStyle = System.Windows.Forms.FormBorderStyle.Fixed3D;
 	objPPdialog.ShowDialog();
+	// The preview leaves its own print controller on the document, so the standard one is put
+	// back for the next Print to reach the printer.
+	pdQuery.PrintController = new StandardPrintController();
 
       }
       catch(Exception excep) {

@@ -236,7 +236,7 @@ namespace QASharp
 
         public void DisposeTabPages()
         {
-            foreach (TabPage tp in this.tabResult.TabPages)
+            foreach (TabPage tp in new System.Collections.ArrayList(this.tabResult.TabPages))
             {
                 // Only the designer tab "tabPage0" is kept.
                 if( tp.Name != "tabPage0")
@@ -268,7 +268,7 @@ namespace QASharp
             Regex delimeterRgx = new Regex("([ \\t{}();])");
             // Nothing is coloured while the pad is empty or holds only whitespace.
             if(this.rtbQueryPad.Text.Trim() == "") return;
-            int lineNo = this.rtbQueryPad.GetLineFromCharIndex(rtbQueryPad.GetCharIndexFromPosition(Cursor.Position));
+            int lineNo = this.rtbQueryPad.GetLineFromCharIndex(rtbQueryPad.SelectionStart);
             try
             {
                 string str = this.rtbQueryPad.Lines[lineNo];
@@ -346,13 +346,16 @@ namespace QASharp
             {
                 try
                 {
-                    // Find selects each match it returns, so setting SelectionColor here colours
-                    // only that match; the search then resumes len characters further on, until
-                    // Find returns -1 or throws.
+                    // Each match that Find returns is selected, so setting SelectionColor here
+                    // colours only that match; the search then resumes len characters further on,
+                    // until Find returns -1 or throws.
                     pos = this.rtbQueryPad.Find(SearchText, idx, mc);
 
                     if(pos > -1)
+                    {
+                        this.rtbQueryPad.Select(pos, len);
                         this.rtbQueryPad.SelectionColor = HighlightColor; 
+                    }
                     idx+= len;
                 }
                 catch(Exception )
@@ -367,6 +370,7 @@ namespace QASharp
             this.rtbQueryPad.SelectionLength = 0;
             this.rtbQueryPad.SelectionColor = Color.Black;
             DBControls.FlickerFreeRichEditTextBox._Paint = true;
+            this.rtbQueryPad.Refresh();
         }
         private void ShowIntellisense()
         {
@@ -387,6 +391,12 @@ namespace QASharp
 
         private void frmQueryWriter_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e)
         {
+            // Ctrl+Space opens the pick list at the caret.
+            if (e.Control && e.KeyCode == Keys.Space)
+            {
+                ShowIntellisense();
+                e.Handled = true;
+            }
         }
 
         private void lstIntellisense_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e)
