@@ -1,8 +1,10 @@
 using System;
 using System.Data;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using DataLayer;
 using DBControls;
@@ -154,23 +156,25 @@ namespace QASharp.Tests
 			DateTime start = DateTime.Now.AddSeconds(-1);
 			using (frmQASharp main = Ui.Start())
 			{
-				string text = string.Join("\n", Enumerable.Range(1, 80).Select(i => "select " + i + " as printed_line"));
-				((frmQueryWriter)main.ActiveMdiChild).rtbQueryPad.Text = text;
+				((frmQueryWriter)main.ActiveMdiChild).rtbQueryPad.Text = string.Join("\n", Enumerable.Range(1, 80).Select(i => "select " + i + " as printed_line"));
 				Ui.Answer(() => Click(main, "mnuPrintSettings"), dialog => dialog.AcceptButton.PerformClick());
 				Ui.Answer(() => Click(main, "mnuFilePrintPreview"), dialog => dialog.Close());
 				Assert.Equal(-1, Ui.Field<StringReader>(main, "myReader").Peek());
 				Ui.Answer(() => Click(main, "mnuFilePrint"), dialog => dialog.AcceptButton.PerformClick());
 			}
-			string pdf = null;
-			for (int i = 0; i < 60 && pdf == null; i++, System.Threading.Thread.Sleep(500))
-				pdf = Directory.Exists(pdfs) ? Directory.GetFiles(pdfs, "*.pdf").FirstOrDefault(f => File.GetLastWriteTime(f) > start) : null;
-			Assert.NotNull(pdf);
-			System.Threading.Thread.Sleep(1000);
-			System.Diagnostics.Process text2 = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", "\"" + pdf + "\" -") { UseShellExecute = false, RedirectStandardOutput = true });
-			string printed = text2.StandardOutput.ReadToEnd();
-			Assert.Contains("select 1 as printed_line", printed);
-			Assert.Contains("select 80 as printed_line", printed);
-			Assert.Contains("\f", printed.TrimEnd('\f'));
+			// cups-pdf writes the job a moment later; the preview must not have printed one.
+			string[] printed = new string[0];
+			for (int i = 0; i < 60 && printed.Length == 0; i++, Thread.Sleep(500))
+				printed = Directory.Exists(pdfs) ? Directory.GetFiles(pdfs, "*.pdf").Where(f => File.GetLastWriteTime(f) > start).ToArray() : printed;
+			Thread.Sleep(2000);
+			Assert.Single(Directory.GetFiles(pdfs, "*.pdf"), f => File.GetLastWriteTime(f) > start);
+			ProcessStartInfo pdftotext = new ProcessStartInfo("pdftotext", "\"" + printed[0] + "\" -");
+			pdftotext.UseShellExecute = false;
+			pdftotext.RedirectStandardOutput = true;
+			string text = Process.Start(pdftotext).StandardOutput.ReadToEnd();
+			Assert.Contains("select 1 as printed_line", text);
+			Assert.Contains("select 80 as printed_line", text);
+			Assert.Contains("\f", text.TrimEnd('\f'));
 		}
 
 		[Fact]

@@ -41,6 +41,7 @@ namespace QASharp.Tests
 		public void Dispose()
 		{
 			process.Kill();
+			process.WaitForExit();
 		}
 	}
 

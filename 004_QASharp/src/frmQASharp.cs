@@ -620,6 +620,9 @@ namespace QASharp {
       // Reset the reader before printing, because pdQuery_PrintPage reads it from its current
       // position.
       myReader = new StringReader(stringToPrint);
+      // The print dialog and the preview leave their print controllers on the document, so each
+      // print or preview starts again from the standard one.
+      pdQuery.PrintController = new StandardPrintController();
       if(printDialog1.ShowDialog() == DialogResult.OK) {
 	pdQuery.Print();
       }
@@ -671,10 +674,8 @@ namespace QASharp {
 	PrintPreviewDialog objPPdialog = new PrintPreviewDialog();
 	objPPdialog.Document = pdQuery;
 	objPPdialog.FormBorderStyle = System.Windows.Forms.FormBorderStyle.Fixed3D;
-	objPPdialog.ShowDialog();
-	// The preview leaves its own print controller on the document, so the standard one is put
-	// back for the next Print to reach the printer.
 	pdQuery.PrintController = new StandardPrintController();
+	objPPdialog.ShowDialog();
 
       }
       catch(Exception excep) {
