@@ -6,8 +6,8 @@ set -eu
 cd "$(dirname "$0")"
 setting() { sed -n "s/.*key=\"$1\" value=\"\([^\"]*\)\".*/\1/p" App.config; }
 port=$(setting server | cut -d, -f2)
-dotnet build QASharp.csproj -nologo -v q
-dotnet build stubs/SqlServerStandIn -nologo -v q
+dotnet build QASharp.csproj -nologo -v q -clp:ErrorsOnly
+dotnet build stubs/SqlServerStandIn -nologo -v q -clp:ErrorsOnly
 if ! (exec 3<>/dev/tcp/127.0.0.1/"$port") 2>/dev/null; then
   mkdir -p data
   nohup dotnet stubs/SqlServerStandIn/bin/Debug/net10.0/SqlServerStandIn.dll "$port" data "$(setting uid)" "$(setting pwd)" >data/stand-in.log 2>&1 &
