@@ -18,12 +18,12 @@ namespace QASharp.Tests
 	public class StandIn : IDisposable
 	{
 		private Process process;
+		private string data = Path.Combine(Path.GetTempPath(), "qasharp-tests-" + Guid.NewGuid());
 
 		public StandIn()
 		{
 			string bin = AppDomain.CurrentDomain.BaseDirectory;
 			string dll = Path.GetFullPath(Path.Combine(bin, "../../../../stubs/SqlServerStandIn/bin", new DirectoryInfo(bin).Parent.Name, "net10.0/SqlServerStandIn.dll"));
-			string data = Path.Combine(Path.GetTempPath(), "qasharp-tests-" + Guid.NewGuid());
 			string port = Setting("server").Split(',')[1];
 			ProcessStartInfo start = new ProcessStartInfo("dotnet", "\"" + dll + "\" " + port + " \"" + data + "\" " + Setting("uid") + " " + Setting("pwd"));
 			start.UseShellExecute = false;
@@ -42,6 +42,7 @@ namespace QASharp.Tests
 		{
 			process.Kill();
 			process.WaitForExit();
+			Directory.Delete(data, true);
 		}
 	}
 
