@@ -41,15 +41,10 @@ namespace QASharp.Tests
 		/// <summary>Selects the object in the tree and chooses View or Edit on it.</summary>
 		private static Form Open(frmQASharp main, int folder, string name, string menuItem)
 		{
-			Click(main.dataBaseTree1, "mnuRefresh");
+			Ui.Click(main.dataBaseTree1, "mnuRefresh");
 			Tree(main).SelectedNode = Node(main, folder, name);
-			Click(main.dataBaseTree1, menuItem);
+			Ui.Click(main.dataBaseTree1, menuItem);
 			return main.ActiveMdiChild;
-		}
-
-		private static void Click(object owner, string menuItem)
-		{
-			Ui.Click(owner, menuItem);
 		}
 
 		[Fact]
@@ -105,10 +100,10 @@ namespace QASharp.Tests
 			{
 				Ui.Execute(main, "select * from nosuch\ngo\nselect 1");
 				Assert.Equal("Query batch completed with errors.", main.sbMain.Panels[0].Text);
-				Assert.Contains("no such table: nosuch", Ui.MessageOf(() => Click(main, "mnuHelpShowErrors")));
+				Assert.Contains("no such table: nosuch", Ui.MessageOf(() => Ui.Click(main, "mnuHelpShowErrors")));
 
 				Ui.Execute(main, "select 1");
-				Assert.Equal("No Errors.", Ui.MessageOf(() => Click(main, "mnuHelpShowErrors")));
+				Assert.Equal("No Errors.", Ui.MessageOf(() => Ui.Click(main, "mnuHelpShowErrors")));
 			}
 		}
 
@@ -117,7 +112,7 @@ namespace QASharp.Tests
 		{
 			using (frmQASharp main = Ui.Start())
 			{
-				Click(main, "mnuFileNew");
+				Ui.Click(main, "mnuFileNew");
 				Ui.Call(main, "toolBar1_ButtonClick", main, new ToolBarButtonClickEventArgs(Ui.Field<ToolBarButton>(main, "tbNew")));
 				Application.DoEvents();
 				Assert.Equal(3, main.MdiChildren.OfType<frmQueryWriter>().Count(w => w.rtbQueryPad.Text == ""));
@@ -131,19 +126,19 @@ namespace QASharp.Tests
 			File.WriteAllText(path, "select 1");
 			using (frmQASharp main = Ui.Start())
 			{
-				Ui.ChooseFile(Ui.Field<OpenFileDialog>(main, "openFD"), path, () => Click(main, "mnuFileOpen"));
+				Ui.ChooseFile(Ui.Field<OpenFileDialog>(main, "openFD"), path, () => Ui.Click(main, "mnuFileOpen"));
 				frmQueryWriter pad = (frmQueryWriter)main.ActiveMdiChild;
 				Assert.Equal(path, pad.Text);
 				Assert.Equal("select 1", pad.rtbQueryPad.Text);
 
 				pad.rtbQueryPad.Text = "select 2";
-				Click(main, "mnuFileSave");
+				Ui.Click(main, "mnuFileSave");
 				Assert.Equal("select 2", File.ReadAllText(path));
 
 				string newPath = Path.ChangeExtension(path, ".new.sql");
-				Click(main, "mnuFileNew");
+				Ui.Click(main, "mnuFileNew");
 				((frmQueryWriter)main.ActiveMdiChild).rtbQueryPad.Text = "select 3";
-				Ui.ChooseFile(Ui.Field<SaveFileDialog>(main, "saveFD"), newPath, () => Click(main, "mnuFileSave"));
+				Ui.ChooseFile(Ui.Field<SaveFileDialog>(main, "saveFD"), newPath, () => Ui.Click(main, "mnuFileSave"));
 				Assert.Equal("select 3", File.ReadAllText(newPath));
 				Assert.Equal(newPath, main.ActiveMdiChild.Text);
 			}
@@ -157,10 +152,10 @@ namespace QASharp.Tests
 			using (frmQASharp main = Ui.Start())
 			{
 				((frmQueryWriter)main.ActiveMdiChild).rtbQueryPad.Text = string.Join("\n", Enumerable.Range(1, 80).Select(i => "select " + i + " as printed_line"));
-				Ui.Answer(() => Click(main, "mnuPrintSettings"), dialog => dialog.AcceptButton.PerformClick());
-				Ui.Answer(() => Click(main, "mnuFilePrintPreview"), dialog => dialog.Close());
+				Ui.Answer(() => Ui.Click(main, "mnuPrintSettings"), dialog => dialog.AcceptButton.PerformClick());
+				Ui.Answer(() => Ui.Click(main, "mnuFilePrintPreview"), dialog => dialog.Close());
 				Assert.Equal(-1, Ui.Field<StringReader>(main, "myReader").Peek());
-				Ui.Answer(() => Click(main, "mnuFilePrint"), dialog => dialog.AcceptButton.PerformClick());
+				Ui.Answer(() => Ui.Click(main, "mnuFilePrint"), dialog => dialog.AcceptButton.PerformClick());
 			}
 			// cups-pdf writes the job a moment later; the preview must not have printed one.
 			string[] printed = new string[0];
@@ -183,7 +178,7 @@ namespace QASharp.Tests
 			using (frmQASharp main = Ui.Start())
 			{
 				Tree(main).Nodes.Clear();
-				Click(main, "mnuFileConnect");
+				Ui.Click(main, "mnuFileConnect");
 				frmConnect connect = main.MdiChildren.OfType<frmConnect>().Single();
 				connect.txtServer.Text = StandIn.Setting("server");
 				connect.txtLogin.Text = StandIn.Setting("uid");
@@ -253,7 +248,7 @@ namespace QASharp.Tests
 			{
 				Ui.Execute(main, "create table fresh (id int)\ngo\ncreate view fresh_view as select id from fresh");
 				Assert.Null(Node(main, 0, "fresh"));
-				Click(main.dataBaseTree1, "mnuRefresh");
+				Ui.Click(main.dataBaseTree1, "mnuRefresh");
 				Assert.NotNull(Node(main, 0, "fresh"));
 				Assert.NotNull(Node(main, 1, "fresh_view"));
 			}
@@ -265,9 +260,9 @@ namespace QASharp.Tests
 			using (frmQASharp main = Ui.Start())
 			{
 				Panel browser = Ui.Field<Panel>(main, "pnlServer");
-				Click(main, "mnuToolsOBShowHide");
+				Ui.Click(main, "mnuToolsOBShowHide");
 				Assert.False(browser.Visible);
-				Click(main, "mnuToolsOBShowHide");
+				Ui.Click(main, "mnuToolsOBShowHide");
 				Assert.True(browser.Visible);
 			}
 		}
@@ -310,13 +305,13 @@ namespace QASharp.Tests
 		{
 			using (frmQASharp main = Ui.Start())
 			{
-				Click(main, "mnuFileNew");
+				Ui.Click(main, "mnuFileNew");
 				main.ActiveMdiChild.Text = "Second query";
 				MenuItem window = Ui.Field<MenuItem>(main, "mnuWindow");
 				// Mono lists the windows when it draws the menu.
 				Ui.Call(window, "PopulateWindowMenu");
 				Assert.Contains(window.MenuItems.Cast<MenuItem>(), m => m.Text.EndsWith("Second query"));
-				Assert.Equal("QASharp V1.3", Ui.MessageOf(() => Click(main, "mnuHelpAbref")));
+				Assert.Equal("QASharp V1.3", Ui.MessageOf(() => Ui.Click(main, "mnuHelpAbref")));
 			}
 		}
 	}
