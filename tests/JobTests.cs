@@ -33,11 +33,6 @@ namespace QASharp.Tests
 			return master.Nodes[folder].Nodes.Cast<TreeNode>().FirstOrDefault(n => n.Text == name);
 		}
 
-		private static TabControl Tabs(frmQueryWriter pad)
-		{
-			return Ui.Field<TabControl>(pad, "tabResult");
-		}
-
 		/// <summary>Selects the object in the tree and chooses View or Edit on it.</summary>
 		private static Form Open(frmQASharp main, int folder, string name, string menuItem)
 		{
@@ -83,12 +78,12 @@ namespace QASharp.Tests
 				frmQueryWriter pad = Ui.Execute(main, "create table fruit (id int primary key, name varchar(20))\ngo\n"
 					+ "insert into fruit values (1, 'apple'); insert into fruit values (2, 'pear')\nGO\nselect name from fruit order by id");
 				Assert.Equal("Query batch completed.", main.sbMain.Panels[0].Text);
-				Assert.Equal(new[] { "Result 0", "Result 1", "Result 2" }, Tabs(pad).TabPages.Cast<TabPage>().Select(t => t.Text));
-				DataTable names = (DataTable)((DataGrid)Tabs(pad).TabPages[2].Controls[0]).DataSource;
+				Assert.Equal(new[] { "Result 0", "Result 1", "Result 2" }, Ui.Tabs(pad).TabPages.Cast<TabPage>().Select(t => t.Text));
+				DataTable names = (DataTable)((DataGrid)Ui.Tabs(pad).TabPages[2].Controls[0]).DataSource;
 				Assert.Equal(new object[] { "apple", "pear" }, names.Rows.Cast<DataRow>().Select(r => r[0]));
 
 				Ui.Execute(main, "select count(*) from fruit");
-				Assert.Equal("Result 0", Tabs(pad).TabPages.Cast<TabPage>().Single().Text);
+				Assert.Equal("Result 0", Ui.Tabs(pad).TabPages.Cast<TabPage>().Single().Text);
 				Assert.Equal(2L, ((DataTable)pad.dgResult.DataSource).Rows[0][0]);
 			}
 		}

@@ -16,7 +16,7 @@ namespace QASharp.Tests
 			using (frmQASharp main = Ui.Start())
 			{
 				frmQueryWriter pad = Ui.Execute(main, "select 'goto' as word\ngo\nselect * from missing\nGO\nselect 2 as two\ngo\n");
-				TabControl tabs = Ui.Field<TabControl>(pad, "tabResult");
+				TabControl tabs = Ui.Tabs(pad);
 				Assert.Equal(new[] { "Result 0", "Result 1" }, tabs.TabPages.Cast<TabPage>().Select(t => t.Text));
 				Assert.Equal("goto", ((DataTable)pad.dgResult.DataSource).Rows[0][0]);
 				Assert.Equal(2L, ((DataTable)((DataGrid)tabs.TabPages[1].Controls[0]).DataSource).Rows[0][0]);

@@ -84,6 +84,12 @@ namespace QASharp.Tests
 			return main;
 		}
 
+		/// <summary>The result tabs of a query window.</summary>
+		public static TabControl Tabs(frmQueryWriter pad)
+		{
+			return Field<TabControl>(pad, "tabResult");
+		}
+
 		/// <summary>Types the query into the active query window and presses F5.</summary>
 		public static frmQueryWriter Execute(frmQASharp main, string sql)
 		{
