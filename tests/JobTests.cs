@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -85,6 +86,11 @@ namespace QASharp.Tests
 				Ui.Execute(main, "select count(*) from fruit");
 				Assert.Equal("Result 0", Ui.Tabs(pad).TabPages.Cast<TabPage>().Single().Text);
 				Assert.Equal(2L, ((DataTable)pad.dgResult.DataSource).Rows[0][0]);
+
+				// F5 in the Connect window runs nothing.
+				Ui.Click(main, "mnuFileConnect");
+				Ui.Call(main, "frmQASharp_KeyDown", main, new KeyEventArgs(Keys.F5));
+				Assert.Equal(2L, ((DataTable)pad.dgResult.DataSource).Rows[0][0]);
 			}
 		}
 
@@ -93,6 +99,7 @@ namespace QASharp.Tests
 		{
 			using (frmQASharp main = Ui.Start())
 			{
+				Assert.Equal("No Errors.", Ui.MessageOf(() => Ui.Click(main, "mnuHelpShowErrors")));
 				Ui.Execute(main, "select * from nosuch\ngo\nselect 1");
 				Assert.Equal("Query batch completed with errors.", main.sbMain.Panels[0].Text);
 				Assert.Contains("no such table: nosuch", Ui.MessageOf(() => Ui.Click(main, "mnuHelpShowErrors")));
@@ -136,6 +143,10 @@ namespace QASharp.Tests
 				Ui.ChooseFile(Ui.Field<SaveFileDialog>(main, "saveFD"), newPath, () => Ui.Click(main, "mnuFileSave"));
 				Assert.Equal("select 3", File.ReadAllText(newPath));
 				Assert.Equal(newPath, main.ActiveMdiChild.Text);
+
+				// Save in the Connect window writes nothing.
+				Ui.Click(main, "mnuFileConnect");
+				Ui.Click(main, "mnuFileSave");
 			}
 		}
 
@@ -149,8 +160,18 @@ namespace QASharp.Tests
 				((frmQueryWriter)main.ActiveMdiChild).rtbQueryPad.Text = string.Join("\n", Enumerable.Range(1, 80).Select(i => "select " + i + " as printed_line"));
 				Ui.Answer(() => Ui.Click(main, "mnuPrintSettings"), dialog => dialog.AcceptButton.PerformClick());
 				Ui.Answer(() => Ui.Click(main, "mnuFilePrintPreview"), dialog => dialog.Close());
-				Assert.Equal(-1, Ui.Field<StringReader>(main, "myReader").Peek());
+				// Printing again from the preview has both pages of the text.
+				PrintDocument document = Ui.Field<PrintDocument>(main, "pdQuery");
+				PreviewPrintController again = new PreviewPrintController();
+				document.PrintController = again;
+				document.Print();
+				Assert.Equal(2, again.GetPreviewPageInfo().Length);
 				Ui.Answer(() => Ui.Click(main, "mnuFilePrint"), dialog => dialog.AcceptButton.PerformClick());
+
+				// Print and Print Preview in the Connect window print nothing.
+				Ui.Click(main, "mnuFileConnect");
+				Ui.Click(main, "mnuFilePrintPreview");
+				Ui.Click(main, "mnuFilePrint");
 			}
 			// cups-pdf writes the job a moment later; the preview must not have printed one.
 			string[] printed = new string[0];

@@ -17,7 +17,7 @@ namespace QASharp {
     private string currentDatabase = "master";
     private DataSet ds;
     private string[] arrQuery;
-    private string ErrorText;
+    private string ErrorText = "";
     private ImageList imlToolBar;
     private ToolBarButton tbNew;
     private ToolBarButton tbOpen;
@@ -447,11 +447,12 @@ namespace QASharp {
       NewDocument(dataBaseTree1.SPText);
     }
     /// <summary>
-    /// The active MDI child has to be a query window, because it is cast to frmQueryWriter. Each
-    /// batch adds its ERR_MSG and a newline, so a result with only newlines trims to empty and
-    /// means no errors.
+    /// Nothing runs unless the active MDI child is a query window, because it is cast to
+    /// frmQueryWriter. Each batch adds its ERR_MSG and a newline, so a result with only newlines
+    /// trims to empty and means no errors.
     /// </summary>
     private void ExecuteQuery() {
+      if (!(ActiveMdiChild is frmQueryWriter)) return;
       dbh.ERR_MSG = "";
       ErrorText = "";
       ((frmQueryWriter)ActiveMdiChild).DisposeTabPages();
@@ -527,6 +528,7 @@ namespace QASharp {
       }
     }
     private void SaveFile() {
+      if (!(ActiveMdiChild is frmQueryWriter)) return;
       frmQueryWriter frm = (frmQueryWriter)ActiveMdiChild;
 
       // A window opened from a file has its path in Tag, so it is saved there without asking. A
@@ -539,8 +541,8 @@ namespace QASharp {
 	if (saveFD.ShowDialog() != DialogResult.OK)
 	  return;
 	frm.rtbQueryPad.SaveFile(saveFD.FileName, System.Windows.Forms.RichTextBoxStreamType.PlainText);	
-	// Only Text is set here, so Tag stays null and the next save opens the dialog again.
 	frm.Text = saveFD.FileName;
+	frm.Tag = saveFD.FileName;
       }
     }
     private void OpenFile() {
@@ -612,6 +614,7 @@ namespace QASharp {
     private void dataBaseTree1_Load(object sender, System.EventArgs e) {
     }
     private void mnuFilePrint_Click(object sender, System.EventArgs e) {
+      if (!(ActiveMdiChild is frmQueryWriter)) return;
 
       frmQueryWriter frm = (frmQueryWriter)ActiveMdiChild;
 
@@ -629,7 +632,8 @@ namespace QASharp {
     }
     /// <summary>
     /// Prints one page per call. myReader keeps its position between calls, so each page picks up
-    /// where the last one stopped, and Print or Preview must create a new reader first. With a
+    /// where the last one stopped, and Print or Preview must create a new reader first; after the
+    /// last page it starts again at the top, so the preview's own Print has the whole text. With a
     /// 900-unit margin height and a 15-unit font height, linesPerPage is 60.
     /// </summary>
     protected void pdQuery_PrintPage(object sender, PrintPageEventArgs ev) {
@@ -661,10 +665,12 @@ namespace QASharp {
       }
       else {
 	ev.HasMorePages = false;
+	myReader = new StringReader(frm.rtbQueryPad.Text);
       }
       myBrush.Dispose();
     }
     private void mnuFilePrintPreview_Click(object sender, System.EventArgs e) {
+      if (!(ActiveMdiChild is frmQueryWriter)) return;
       frmQueryWriter frm = (frmQueryWriter)ActiveMdiChild;
 
       try {
@@ -676,6 +682,7 @@ namespace QASharp {
 	objPPdialog.FormBorderStyle = System.Windows.Forms.FormBorderStyle.Fixed3D;
 	pdQuery.PrintController = new StandardPrintController();
 	objPPdialog.ShowDialog();
+	objPPdialog.Dispose();
 
       }
       catch(Exception excep) {

@@ -272,10 +272,11 @@ namespace QASharp
             try
             {
                 string str = this.rtbQueryPad.Lines[lineNo];
-                // Ok...This is just a cumbersome way to calc the length of the preceding lines
+                // Ok...This is just a cumbersome way to calc the length of the preceding lines,
+                // each with its line break
                 int lineLength = 0;
-                for(int i=0; i<lineNo-1;++i)
-                {lineLength += this.rtbQueryPad.Lines[i].Length;}
+                for(int i=0; i<lineNo;++i)
+                {lineLength += this.rtbQueryPad.Lines[i].Length + 1;}
 
                 // For example "select *;" splits into "select", " ", "*", ";" and "", and the
                 // blank pieces are skipped below.
