@@ -193,6 +193,7 @@ namespace QASharp.Tests
 		{
 			using (frmQASharp main = Ui.Start())
 			{
+				Ui.Execute(main, "create table guest (id int)");
 				Tree(main).Nodes.Clear();
 				Ui.Click(main, "mnuFileConnect");
 				frmConnect connect = main.MdiChildren.OfType<frmConnect>().Single();
@@ -206,6 +207,15 @@ namespace QASharp.Tests
 				Assert.Equal("Connected to " + StandIn.Setting("server") + ".", main.sbMain.Panels[0].Text);
 				Assert.True(connect.IsDisposed);
 				Assert.Contains("master", Tree(main).Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+
+				// The same server under a second name, filled twice, gets its own branch once.
+				string other = "localhost," + StandIn.Setting("server").Split(',')[1];
+				for (int fill = 0; fill < 2; fill++)
+					main.dataBaseTree1.FillTree(other, "master", StandIn.Setting("uid"), StandIn.Setting("pwd"), false);
+				Assert.Equal(new[] { StandIn.Setting("server"), other }, Tree(main).Nodes.Cast<TreeNode>().Select(n => n.Text));
+				string[][] tables = Tree(main).Nodes.Cast<TreeNode>().Select(s => s.Nodes["master"].Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray()).ToArray();
+				Assert.Contains("guest", tables[1]);
+				Assert.Equal(tables[0], tables[1]);
 			}
 		}
 
@@ -260,6 +270,12 @@ namespace QASharp.Tests
 		[Fact]
 		public void RefreshReloadsTheTreeFromTheServer()
 		{
+			// Refresh before any connection is set does nothing.
+			using (DataBaseTree unset = new DataBaseTree())
+			{
+				Ui.Click(unset, "mnuRefresh");
+				Assert.Empty(Ui.Field<TreeView>(unset, "tvDataBase").Nodes);
+			}
 			using (frmQASharp main = Ui.Start())
 			{
 				Ui.Execute(main, "create table fresh (id int)\ngo\ncreate view fresh_view as select id from fresh");
@@ -267,6 +283,15 @@ namespace QASharp.Tests
 				Ui.Click(main.dataBaseTree1, "mnuRefresh");
 				Assert.NotNull(Node(main, 0, "fresh"));
 				Assert.NotNull(Node(main, 1, "fresh_view"));
+
+				// RefreshTree reloads the tables of the last database filled into its Tables folder.
+				DataBaseTree tree = main.dataBaseTree1;
+				tree.FillTree(StandIn.Setting("server"), "master", StandIn.Setting("uid"), StandIn.Setting("pwd"), false);
+				tree.ClearTree();
+				tree.RefreshTree();
+				Tree(main).SelectedNode = Node(main, 0, "fresh");
+				Ui.Click(tree, "mnuEdit");
+				Assert.Equal("Table - [fresh]: Edit mode", main.ActiveMdiChild.Text);
 			}
 		}
 

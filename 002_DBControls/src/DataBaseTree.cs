@@ -88,6 +88,7 @@ namespace DBControls
 		public void FillTree(string server,string database,string loginName,string password,bool isTrusted)
 		{
 			bool ret=false;
+			_isTrusted=isTrusted;
 			if(isTrusted==false)
 				ret=ValidateConnection(server,database,loginName,password);
 			else
@@ -111,15 +112,13 @@ namespace DBControls
 				rootNode=new TreeNode(server,0,0);
 				tvDataBase.Nodes.Add(rootNode);
 			}
-			// A database node is searched across the whole tree, so one with the same name under
-			// another server is reused instead of added.
-			rootNode=FindTreeNode(tvDataBase,database);
+			// A database node is keyed by its name among its own server's databases, so one with
+			// the same name under another server, or an object named like it, is not taken for it.
+			TreeNode serverNode=rootNode;
+			rootNode=serverNode.Nodes[database];
 			if(rootNode==null)
 			{
-				rootNode=new TreeNode(database,1,1);
-				// New database nodes always go under the first top-level node, whatever server
-				// that node names.
-				tvDataBase.Nodes[0].Nodes.Add(rootNode);
+				rootNode=serverNode.Nodes.Add(database,database,1,1);
 				// Order matters: later code reaches these folders by index, Nodes[0] tables,
 				// Nodes[1] views, Nodes[2] procedures.
 				TreeNode tableNode=new TreeNode("Tables",2,2);
@@ -135,12 +134,12 @@ namespace DBControls
 			{
 				foreach(DataRow row in dt.Rows)
 				{
-					TreeNode tNode=FindTreeNode(tvDataBase,database);
+					TreeNode tNode=rootNode;
 					if(tNode!=null)
 					{
-						// A name already anywhere in the tree is skipped, so an object sharing a
-						// name with a database, folder or object elsewhere is not added.
-						TreeNode tChild=FindTreeNode(tvDataBase,row[0].ToString());
+						// A name already in the database's folder is skipped, so a repeated fill
+						// adds no duplicates.
+						TreeNode tChild=SearchRecursive(tNode.Nodes[0],row[0].ToString());
 						if(tChild==null)
 							tNode.Nodes[0].Nodes.Add(new TreeNode(row[0].ToString(),2,2));
 					}
@@ -152,10 +151,10 @@ namespace DBControls
 			{
 				foreach(DataRow row in dt.Rows)
 				{
-					TreeNode tNode=FindTreeNode(tvDataBase,database);
+					TreeNode tNode=rootNode;
 					if(tNode!=null)
 					{
-						TreeNode tChild=FindTreeNode(tvDataBase,row[0].ToString());
+						TreeNode tChild=SearchRecursive(tNode.Nodes[1],row[0].ToString());
 						if(tChild==null)
 							tNode.Nodes[1].Nodes.Add(new TreeNode(row[0].ToString(),2,2));
 					}
@@ -167,10 +166,10 @@ namespace DBControls
 			{
 				foreach(DataRow row in dt.Rows)
 				{
-					TreeNode tNode=FindTreeNode(tvDataBase,database);
+					TreeNode tNode=rootNode;
 					if(tNode!=null)
 					{
-						TreeNode tChild=FindTreeNode(tvDataBase,row[0].ToString());
+						TreeNode tChild=SearchRecursive(tNode.Nodes[2],row[0].ToString().Substring(0,row[0].ToString().IndexOf(";")));
 						if(tChild==null)
 							tNode.Nodes[2].Nodes.Add(new TreeNode(row[0].ToString().Substring(0,row[0].ToString().IndexOf(";")),2,2));
 					}
@@ -180,8 +179,8 @@ namespace DBControls
 		}
 
 		/// <summary>
-		/// Builds a flatter branch with tables straight under the database node and no folder
-		/// nodes.
+		/// Builds a smaller branch: the stored database's tables in its Tables folder, with no views
+		/// or procedures.
 		/// </summary>
 		private void FillTree()
 		{
@@ -193,18 +192,21 @@ namespace DBControls
 			dt=db.GetTables();
 			TreeNode newNode=FindTreeNode(tvDataBase,_server);
 			if(newNode==null)
-				tvDataBase.Nodes.Add(new TreeNode(_server,0,0));
-			newNode=null;
-			newNode=FindTreeNode(tvDataBase,_database);
+				newNode=tvDataBase.Nodes.Add(_server,_server,0,0);
+			TreeNode serverNode=newNode;
+			newNode=serverNode.Nodes[_database];
 			if(newNode==null)
-				tvDataBase.Nodes[0].Nodes.Add(new TreeNode(_database,1,1));
+			{
+				newNode=serverNode.Nodes.Add(_database,_database,1,1);
+				newNode.Nodes.Add(new TreeNode("Tables",2,2));
+			}
 			if(dt==null)
 				return;
 			foreach(DataRow row in dt.Rows)
 			{
-				TreeNode tNode=FindTreeNode(tvDataBase,_database);
+				TreeNode tNode=newNode;
 				if(tNode!=null)
-					tNode.Nodes.Add(new TreeNode(row[0].ToString(),2,2));
+					tNode.Nodes[0].Nodes.Add(new TreeNode(row[0].ToString(),2,2));
 			}
 
 		}
@@ -214,6 +216,8 @@ namespace DBControls
 		}
 		bool ValidateConnection(string server,string database)
 		{
+			_server=server;
+			_database=database;
 			return (server!="" && database!="");
 		}
 		bool ValidateConnection(string server,string database,string uid,string pwd)
@@ -226,20 +230,23 @@ namespace DBControls
 		}
 		private TreeNode SearchRecursive(TreeNode treeNode, string NodeToFind)
 		{
-			// A match is returned only among direct children; nested results are dropped, so
-			// deeper nodes are never found.
+			// Depth first: each child is compared, then searched, before its next sibling.
 			foreach(TreeNode tn in treeNode.Nodes)
 			{
 				if (tn.Text == NodeToFind)
 					return tn;
 				else 
-					SearchRecursive(tn, NodeToFind);
+				{
+					TreeNode found = SearchRecursive(tn, NodeToFind);
+					if (found != null)
+						return found;
+				}
 			}
 			return null;
 		}
 
 		/// <summary>
-		/// Only the first top-level node is searched: the loop returns on its first pass.
+		/// Each top-level node is compared, then searched, in turn.
 		/// </summary>
 		private TreeNode FindTreeNode(TreeView treeView, string NodeToFind)
 		{
@@ -249,7 +256,9 @@ namespace DBControls
 				if (tn.Text == NodeToFind)
 					return tn;
 				
-				return SearchRecursive(tn, NodeToFind);
+				TreeNode found = SearchRecursive(tn, NodeToFind);
+				if (found != null)
+					return found;
 			}
 			return null;
 		}
@@ -384,7 +393,7 @@ namespace DBControls
 				frmTable.Tag=_server+"@"+selectedDatabase+"@"+_uid+"@"+_pwd; //temporarily saving credentials
 
 			}
-			catch(Exception) {}
+			catch(Exception) {MessageBox.Show(db.ERR_MSG); return;}
 
 			frmTable.Text="Table - "+selectedTable+": "+((isReadOnly==false)?"Edit mode":"View mode");
 			Form frm=this.FindForm();
@@ -420,15 +429,14 @@ namespace DBControls
 
 		private void mnuRefresh_Click(object sender, System.EventArgs e)
 		{
-			// Both are equal when both are empty, which skips a refresh before any connection is
-			// set.
-			if(_server==selectedDatabase)
+			// An empty server skips a refresh before any connection is set.
+			if(_server=="")
 				return;
 			
 			//Refill the tree
 			ClearTree();
 			DataBase db = new DataBase();
-			DataTable dt=db.GetDatabases(_server,_uid,_pwd,"master");
+			DataTable dt=_isTrusted?db.GetDatabases(_server,"master"):db.GetDatabases(_server,_uid,_pwd,"master");
 			// Every database is loaded with the stored login, so a branch is added only for those
 			// that pass the connection check.
 			foreach(DataRow row in dt.Rows)
