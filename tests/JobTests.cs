@@ -352,7 +352,7 @@ namespace QASharp.Tests
 				// Mono lists the windows when it draws the menu.
 				Ui.Call(window, "PopulateWindowMenu");
 				Assert.Contains(window.MenuItems.Cast<MenuItem>(), m => m.Text.EndsWith("Second query"));
-				Assert.Equal("QASharp V1.3", Ui.MessageOf(() => Ui.Click(main, "mnuHelpAbref")));
+				Assert.Equal("QASharp V1.3", Ui.MessageOf(() => Ui.Click(main, "mnuHelpAbout")));
 			}
 		}
 	}

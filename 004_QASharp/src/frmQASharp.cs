@@ -61,7 +61,7 @@ namespace QASharp {
     private System.Windows.Forms.MenuItem mnuFilePrintPreview;
     private System.Windows.Forms.PrintDialog printDialog1;
     private System.Windows.Forms.MenuItem mnuPrintSettings;
-    private System.Windows.Forms.MenuItem mnuHelpAbref;
+    private System.Windows.Forms.MenuItem mnuHelpAbout;
 
     public frmQASharp() {
       InitializeComponent();
@@ -105,7 +105,7 @@ namespace QASharp {
       this.mnuWindow = new System.Windows.Forms.MenuItem();
       this.mnuHelp = new System.Windows.Forms.MenuItem();
       this.mnuHelpShowErrors = new System.Windows.Forms.MenuItem();
-      this.mnuHelpAbref = new System.Windows.Forms.MenuItem();
+      this.mnuHelpAbout = new System.Windows.Forms.MenuItem();
       this.openFD = new System.Windows.Forms.OpenFileDialog();
       this.saveFD = new System.Windows.Forms.SaveFileDialog();
       this.sbMain = new System.Windows.Forms.StatusBar();
@@ -172,7 +172,7 @@ namespace QASharp {
       // tbCopy
       // 
       this.tbCopy.ImageIndex = 4;
-      this.tbCopy.Tag = "v";
+      this.tbCopy.Tag = "Copy";
       this.tbCopy.Visible = false;
       // 
       // tbPaste
@@ -308,7 +308,7 @@ namespace QASharp {
       this.mnuHelp.Index = 3;
       this.mnuHelp.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																						this.mnuHelpShowErrors,
-																						this.mnuHelpAbref});
+																						this.mnuHelpAbout});
       this.mnuHelp.Text = "&Help";
       // 
       // mnuHelpShowErrors
@@ -317,11 +317,11 @@ namespace QASharp {
       this.mnuHelpShowErrors.Text = "&Show Errors";
       this.mnuHelpShowErrors.Click += new System.EventHandler(this.mnuHelpShowErrors_Click);
       // 
-      // mnuHelpAbref
+      // mnuHelpAbout
       // 
-      this.mnuHelpAbref.Index = 1;
-      this.mnuHelpAbref.Text = "&About...";
-      this.mnuHelpAbref.Click += new System.EventHandler(this.mnuHelpAbref_Click);
+      this.mnuHelpAbout.Index = 1;
+      this.mnuHelpAbout.Text = "&About...";
+      this.mnuHelpAbout.Click += new System.EventHandler(this.mnuHelpAbout_Click);
       // 
       // saveFD
       // 
@@ -581,7 +581,7 @@ namespace QASharp {
 	ExecuteQuery();
       }
     }
-    private void mnuHelpAbref_Click(object sender, System.EventArgs e) {
+    private void mnuHelpAbout_Click(object sender, System.EventArgs e) {
       MessageBox.Show("QASharp V1.3", "QASharp");
     }
     private void mnuFileConnect_Click(object sender, System.EventArgs e) {
