@@ -134,15 +134,11 @@ namespace DBControls
 			{
 				foreach(DataRow row in dt.Rows)
 				{
-					TreeNode tNode=rootNode;
-					if(tNode!=null)
-					{
-						// A name already in the database's folder is skipped, so a repeated fill
-						// adds no duplicates.
-						TreeNode tChild=SearchRecursive(tNode.Nodes[0],row[0].ToString());
-						if(tChild==null)
-							tNode.Nodes[0].Nodes.Add(new TreeNode(row[0].ToString(),2,2));
-					}
+					// A name already in the database's folder is skipped, so a repeated fill
+					// adds no duplicates.
+					TreeNode tChild=SearchRecursive(rootNode.Nodes[0],row[0].ToString());
+					if(tChild==null)
+						rootNode.Nodes[0].Nodes.Add(new TreeNode(row[0].ToString(),2,2));
 				}
 			}
 			dt=null;
@@ -151,13 +147,9 @@ namespace DBControls
 			{
 				foreach(DataRow row in dt.Rows)
 				{
-					TreeNode tNode=rootNode;
-					if(tNode!=null)
-					{
-						TreeNode tChild=SearchRecursive(tNode.Nodes[1],row[0].ToString());
-						if(tChild==null)
-							tNode.Nodes[1].Nodes.Add(new TreeNode(row[0].ToString(),2,2));
-					}
+					TreeNode tChild=SearchRecursive(rootNode.Nodes[1],row[0].ToString());
+					if(tChild==null)
+						rootNode.Nodes[1].Nodes.Add(new TreeNode(row[0].ToString(),2,2));
 				}
 			}
 			dt=null;
@@ -166,13 +158,9 @@ namespace DBControls
 			{
 				foreach(DataRow row in dt.Rows)
 				{
-					TreeNode tNode=rootNode;
-					if(tNode!=null)
-					{
-						TreeNode tChild=SearchRecursive(tNode.Nodes[2],row[0].ToString().Substring(0,row[0].ToString().IndexOf(";")));
-						if(tChild==null)
-							tNode.Nodes[2].Nodes.Add(new TreeNode(row[0].ToString().Substring(0,row[0].ToString().IndexOf(";")),2,2));
-					}
+					TreeNode tChild=SearchRecursive(rootNode.Nodes[2],row[0].ToString().Substring(0,row[0].ToString().IndexOf(";")));
+					if(tChild==null)
+						rootNode.Nodes[2].Nodes.Add(new TreeNode(row[0].ToString().Substring(0,row[0].ToString().IndexOf(";")),2,2));
 				}
 			}
 			tvDataBase.EndUpdate();
@@ -204,9 +192,7 @@ namespace DBControls
 				return;
 			foreach(DataRow row in dt.Rows)
 			{
-				TreeNode tNode=newNode;
-				if(tNode!=null)
-					tNode.Nodes[0].Nodes.Add(new TreeNode(row[0].ToString(),2,2));
+				newNode.Nodes[0].Nodes.Add(new TreeNode(row[0].ToString(),2,2));
 			}
 
 		}
@@ -250,8 +236,7 @@ namespace DBControls
 		/// </summary>
 		private TreeNode FindTreeNode(TreeView treeView, string NodeToFind)
 		{
-			TreeNodeCollection tnCollection = treeView.Nodes;
-			foreach(TreeNode tn in tnCollection)
+			foreach(TreeNode tn in treeView.Nodes)
 			{
 				if (tn.Text == NodeToFind)
 					return tn;
@@ -396,8 +381,7 @@ namespace DBControls
 			catch(Exception) {MessageBox.Show(db.ERR_MSG); return;}
 
 			frmTable.Text="Table - "+selectedTable+": "+((isReadOnly==false)?"Edit mode":"View mode");
-			Form frm=this.FindForm();
-			frmTable.MdiParent=frm;
+			frmTable.MdiParent=this.FindForm();
 			frmTable.Show();			
 		}
 		#endregion

@@ -86,12 +86,9 @@ namespace DBControls
 		{
 			// Tag holds "server@database@uid@pwd" set by DataBaseTree; a limit of 4 keeps any '@'
 			// in the password in the last part.
-			string strArr=this.Tag.ToString();
-			string[] tmp=strArr.Split(new char[]{'@'},4);
-			string server=tmp[0],database=tmp[1],uid=tmp[2],pwd=tmp[3];
-			SqlDBHandler db= new SqlDBHandler(server,database,uid,pwd);
-
-			return db;
+			string[] parts=this.Tag.ToString().Split(new char[]{'@'},4);
+			string server=parts[0],database=parts[1],uid=parts[2],pwd=parts[3];
+			return new SqlDBHandler(server,database,uid,pwd);
 		}
 	}
 }

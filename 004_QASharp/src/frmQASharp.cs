@@ -619,10 +619,9 @@ namespace QASharp {
       frmQueryWriter frm = (frmQueryWriter)ActiveMdiChild;
 
       printDialog1.Document = pdQuery;
-      string stringToPrint = frm.rtbQueryPad.Text;
       // Reset the reader before printing, because pdQuery_PrintPage reads it from its current
       // position.
-      myReader = new StringReader(stringToPrint);
+      myReader = new StringReader(frm.rtbQueryPad.Text);
       // The print dialog and the preview leave their print controllers on the document, so each
       // print or preview starts again from the standard one.
       pdQuery.PrintController = new StandardPrintController();
@@ -674,9 +673,8 @@ namespace QASharp {
       frmQueryWriter frm = (frmQueryWriter)ActiveMdiChild;
 
       try {
-	string strToPrint = frm.rtbQueryPad.Text;
 	// Preview runs the same PrintPage handler, so the reader has to be reset here as well.
-	myReader = new StringReader(strToPrint);
+	myReader = new StringReader(frm.rtbQueryPad.Text);
 	PrintPreviewDialog objPPdialog = new PrintPreviewDialog();
 	objPPdialog.Document = pdQuery;
 	objPPdialog.FormBorderStyle = System.Windows.Forms.FormBorderStyle.Fixed3D;
@@ -687,7 +685,7 @@ namespace QASharp {
       }
       catch(Exception excep) {
 	// Preview errors are written to the console only, not shown to the user.
-	Console.WriteLine(excep.Message.ToString());
+	Console.WriteLine(excep.Message);
       }
     }
     private void mnuPrintSettings_Click(object sender, System.EventArgs e) {
