@@ -470,9 +470,9 @@ namespace QASharp {
       }
 
       if (ErrorText.Trim()=="")
-	sbMain.Panels[0].Text = "Query batch completed.";
+	sbStatus.Text = "Query batch completed.";
       else
-	sbMain.Panels[0].Text = "Query batch completed with errors.";
+	sbStatus.Text = "Query batch completed with errors.";
     }
     private void ExecuteQuery(string dataBaseName, string query) {
       if (ds==null)
@@ -560,14 +560,14 @@ namespace QASharp {
       frmQueryWriter frm = new frmQueryWriter();
       frm.MdiParent = this;
       frm.Show();
-      sbMain.Panels[0].Text="Ready";
+      sbStatus.Text="Ready";
     }
     private void NewDocument(string textToDisplay) {
       frmQueryWriter frm = new frmQueryWriter();
       frm.MdiParent = this;
       frm.rtbQueryPad.Text=textToDisplay;
       frm.Show();
-      sbMain.Panels[0].Text="Ready";
+      sbStatus.Text="Ready";
     }
     private void mnuFileExit_Click(object sender, System.EventArgs e) {
       // Ends the process at once, without the forms' normal closing.
