@@ -27,7 +27,7 @@ namespace QASharp
         private static int buttonIndex = 0;
         
         private System.Windows.Forms.ListBox lstIntellisense = new ListBox();
-        // Keywords are inesrted in this string array for
+        // Keywords are inserted in this string array for
         // keyword highlighting. Append as required..
         private string[] keywords = {
                                         "select", "insert", "update", 
@@ -265,7 +265,7 @@ namespace QASharp
         {
             // The capture group keeps the delimiters in the result of Split, so each space, tab,
             // brace, bracket or semicolon comes back as its own element beside the words.
-            Regex delimeterRgx = new Regex("([ \\t{}();])");
+            Regex delimiterRgx = new Regex("([ \\t{}();])");
             // Nothing is coloured while the pad is empty or holds only whitespace.
             if(this.rtbQueryPad.Text.Trim() == "") return;
             int lineNo = this.rtbQueryPad.GetLineFromCharIndex(rtbQueryPad.SelectionStart);
@@ -280,7 +280,7 @@ namespace QASharp
 
                 // For example "select *;" splits into "select", " ", "*", ";" and "", and the
                 // blank pieces are skipped below.
-                string[] stringArray = delimeterRgx.Split(str);
+                string[] stringArray = delimiterRgx.Split(str);
 
                 foreach(string tmpStr in stringArray)
                 {
